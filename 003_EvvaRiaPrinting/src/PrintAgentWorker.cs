@@ -111,7 +111,7 @@ public sealed class PrintAgentWorker
                     // happened, so it is not treated as a plain failure.
                     return status.Status == "Submitting" || status.Status == "Unknown"
                         ? PrintPollOutcome.Unknown
-                        : PrintPollOutcome.Failed;
+                        : PrintPollOutcome.NotSubmitted;
                 }
                 await Task.Delay(TimeSpan.FromMilliseconds(250), _clock, token).ConfigureAwait(false);
             }
@@ -135,7 +135,7 @@ public sealed class PrintAgentWorker
             // result.
             await ReportBestEffortAsync(job, result.ToString()).ConfigureAwait(false);
             return result == LocalPrintOutcome.Submitted
-                ? PrintPollOutcome.Printed
+                ? PrintPollOutcome.Submitted
                 : PrintPollOutcome.Unknown;
         }
         catch (Exception exception) when (exception is not OutOfMemoryException)
@@ -151,7 +151,7 @@ public sealed class PrintAgentWorker
             {
                 cancellationToken.ThrowIfCancellationRequested();
             }
-            return submissionAttempted ? PrintPollOutcome.Unknown : PrintPollOutcome.Failed;
+            return submissionAttempted ? PrintPollOutcome.Unknown : PrintPollOutcome.NotSubmitted;
         }
     }
 

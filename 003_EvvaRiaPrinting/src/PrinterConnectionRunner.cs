@@ -35,8 +35,8 @@ public static class PrinterConnectionRunner
             report(update);
         }
 
-        // Starts as Offline until the first poll succeeds.
-        Publish(new PrinterConnectionStatus(PrinterConnectionState.Offline));
+        // Starts as Reconnecting until the first poll succeeds.
+        Publish(new PrinterConnectionStatus(PrinterConnectionState.Reconnecting));
 
         while (!token.IsCancellationRequested)
         {
@@ -49,7 +49,7 @@ public static class PrinterConnectionRunner
             }
             catch (Exception error) when (IsExpectedFailure(error))
             {
-                Publish(new PrinterConnectionStatus(PrinterConnectionState.Offline));
+                Publish(new PrinterConnectionStatus(PrinterConnectionState.Reconnecting));
                 await delay(TimeSpan.FromSeconds(30), token);
                 continue;
             }
@@ -58,34 +58,34 @@ public static class PrinterConnectionRunner
             {
                 // Awaiting inside the try routes async failures to the catch below.
                 var outcome = await polling;
-                if (outcome is PrintPollOutcome.Configured or PrintPollOutcome.Printed
-                    or PrintPollOutcome.NoWork)
+                if (outcome is PrintPollOutcome.Busy or PrintPollOutcome.Submitted
+                    or PrintPollOutcome.Idle)
                 {
-                    Publish(new PrinterConnectionStatus(PrinterConnectionState.Online, outcome));
+                    Publish(new PrinterConnectionStatus(PrinterConnectionState.Connected, outcome));
                 }
                 else
                 {
-                    Publish(new PrinterConnectionStatus(PrinterConnectionState.AttentionRequired));
+                    Publish(new PrinterConnectionStatus(PrinterConnectionState.Faulted));
                 }
 
-                // Printed polls again at once to drain queued work; NoWork waits 4 seconds;
+                // Submitted polls again at once to drain queued work; Idle waits 4 seconds;
                 // anything else waits 30.
                 var interval = outcome switch
                 {
-                    PrintPollOutcome.NoWork => TimeSpan.FromSeconds(4),
-                    PrintPollOutcome.Printed => TimeSpan.Zero,
+                    PrintPollOutcome.Idle => TimeSpan.FromSeconds(4),
+                    PrintPollOutcome.Submitted => TimeSpan.Zero,
                     _ => TimeSpan.FromSeconds(30),
                 };
                 if (interval > TimeSpan.Zero) await delay(interval, token);
             }
             catch (Exception error) when (!token.IsCancellationRequested)
             {
-                // Retryable transport errors show Offline; anything else asks the user for
+                // Retryable transport errors show Reconnecting; anything else asks the user for
                 // attention.
                 Publish(new PrinterConnectionStatus(
                     IsTemporaryTransportFailure(error)
-                        ? PrinterConnectionState.Offline
-                        : PrinterConnectionState.AttentionRequired));
+                        ? PrinterConnectionState.Reconnecting
+                        : PrinterConnectionState.Faulted));
                 await delay(TimeSpan.FromSeconds(30), token);
             }
         }

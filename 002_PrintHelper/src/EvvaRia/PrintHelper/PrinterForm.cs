@@ -257,7 +257,7 @@ internal sealed class PrinterForm : Form
     private Task RunAsync(LocalPrintProfile selected, ProtectedPrintWorkplace selectedStore, CancellationToken token) =>
         PrinterConnectionRunner.RunAsync(
             new PrintAgentWorker(gateway, selected.Binding, selected.Credential, selected.PrinterName,
-                new WindowsTicketPrinter(), selectedStore).PollOnceAsync,
+                new WindowsPdfTicketPrinter(), selectedStore).PollOnceAsync,
             update => SetStatus(update, token), token);
 
     /// <summary>Animates no progress; displays only the state returned by the bounded worker.</summary>
@@ -271,23 +271,23 @@ internal sealed class PrinterForm : Form
             if (token.IsCancellationRequested) return;
             var message = update.State switch
             {
-                PrinterConnectionState.Retrying => "Geen beveiligde verbinding. Er wordt niets nieuws afgedrukt; opnieuw verbinden wordt geprobeerd.",
-                PrinterConnectionState.Rejected => "De koppeling is niet meer toegestaan. Controleer de balie-instellingen en pauzeer deze verbinding voordat je bewust opnieuw verbindt.",
-                PrinterConnectionState.Failed => "De printerverbinding is gestopt door een fout. Pauzeer de verbinding en controleer de helper voordat je opnieuw verbindt.",
+                PrinterConnectionState.Reconnecting => "Geen beveiligde verbinding. Er wordt niets nieuws afgedrukt; opnieuw verbinden wordt geprobeerd.",
+                PrinterConnectionState.AuthorizationBlocked => "De koppeling is niet meer toegestaan. Controleer de balie-instellingen en pauzeer deze verbinding voordat je bewust opnieuw verbindt.",
+                PrinterConnectionState.Faulted => "De printerverbinding is gestopt door een fout. Pauzeer de verbinding en controleer de helper voordat je opnieuw verbindt.",
                 _ => update.Outcome switch
                 {
-                    PrintPollOutcome.Succeeded => "Ticket aangeboden aan Windows. Controleer de bonprinter.",
-                    PrintPollOutcome.UncertainPrinterSubmission => "Afdrukuitkomst onzeker. Niet automatisch opnieuw afdrukken; controleer papier en bestelling.",
+                    PrintPollOutcome.Submitted => "Ticket aangeboden aan Windows. Controleer de bonprinter.",
+                    PrintPollOutcome.Unknown => "Afdrukuitkomst onzeker. Niet automatisch opnieuw afdrukken; controleer papier en bestelling.",
                     PrintPollOutcome.PrinterUnavailable => "De gekozen bonprinter is niet beschikbaar. Pauzeer en kies de printer opnieuw.",
-                    PrintPollOutcome.RejectedByPrinter => "De opdracht is niet afgedrukt. Controleer de melding bij de balieknop.",
+                    PrintPollOutcome.NotSubmitted => "De opdracht is niet afgedrukt. Controleer de melding bij de balieknop.",
                     _ => "Verbonden. Wacht op een printopdracht van deze EvvaRia-balie."
                 }
             };
             tray.Text = $"EvvaRia {environmentName} — {update.State switch
             {
                 PrinterConnectionState.Connected => "verbonden",
-                PrinterConnectionState.Rejected => "koppeling geblokkeerd",
-                PrinterConnectionState.Failed => "gestopt na fout",
+                PrinterConnectionState.AuthorizationBlocked => "koppeling geblokkeerd",
+                PrinterConnectionState.Faulted => "gestopt na fout",
                 _ => "geen verbinding"
             }}";
             // The balloon is shown only when the text changes and the window is hidden, so the
@@ -298,7 +298,7 @@ internal sealed class PrinterForm : Form
             if (changed && !lifetime.WindowVisible && (message.Contains("onzeker", StringComparison.Ordinal)
                 || message.Contains("niet beschikbaar", StringComparison.Ordinal)
                 || message.Contains("niet meer toegestaan", StringComparison.Ordinal)
-                || update.State == PrinterConnectionState.Failed))
+                || update.State == PrinterConnectionState.Faulted))
                 Notify(message);
         }));
     }

@@ -18,7 +18,7 @@ internal static class Program
         _ = identity.User?.Value ?? throw new InvalidOperationException("De Windows-gebruiker kon niet veilig worden bepaald.");
         string currentUserSid = identity.User.Value;
         PrinterInstallation productionInstallation = CreateInstallation(PrinterEnvironment.Production);
-        PrinterInstallation developmentInstallation = CreateInstallation(PrinterEnvironment.Development);
+        PrinterInstallation developmentInstallation = CreateInstallation(PrinterEnvironment.Test);
         // Production is checked first, so a path that matches both installations runs as
         // production.
         PrinterInstallation? matchingInstallation = productionInstallation.IsInstalledExecutable(executablePath)
@@ -30,7 +30,7 @@ internal static class Program
             Application.Run(installer);
             // Installed stays null when the installer closes without installing, and then nothing
             // is launched.
-            installer.Installed?.Launch();
+            installer.Installed?.Launch(false);
             return;
         }
         bool launchedByStartup = args.Contains("--background", StringComparer.Ordinal);
