@@ -1,0 +1,7 @@
+namespace EvvaRia.Printing.Windows;
+
+public enum PrinterEnvironment
+{
+    Test,
+    Production
+}
