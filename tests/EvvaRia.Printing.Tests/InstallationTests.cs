@@ -46,4 +46,48 @@ public class InstallationTests
         lifetime.RequestExit();
         Assert.False(lifetime.KeepRunningOnWindowClose(sessionEnding: false));
     }
+
+    [Fact]
+    public void Installing_the_installed_copy_only_registers_it_again()
+    {
+        var programs = Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString("N"));
+        var startup = new FakeStartup();
+        var installation = new PrinterInstallation(programs, startup, PrinterEnvironment.Production);
+        Directory.CreateDirectory(installation.DirectoryPath);
+        File.WriteAllBytes(installation.ExecutablePath, [1, 2, 3]);
+
+        // Held open as by the running helper: a copy put in its place would no longer be the file it holds.
+        using (var running = new FileStream(installation.ExecutablePath, FileMode.Open, FileAccess.ReadWrite, FileShare.ReadWrite | FileShare.Delete))
+        {
+            installation.Install(installation.ExecutablePath);
+            running.WriteByte(9);
+        }
+        Assert.Equal(installation.ExecutablePath, startup.Enabled);
+        Assert.Equal([9, 2, 3], File.ReadAllBytes(installation.ExecutablePath));
+    }
+
+    [Fact]
+    public void The_run_entry_counts_and_clears_only_for_its_own_quoted_path()
+    {
+        Assert.Throws<ArgumentException>(() => WindowsPrinterStartupRegistration.Command("EvvaRia.PrintHelper.exe"));
+        Assert.Throws<ArgumentException>(() => WindowsPrinterStartupRegistration.Command("/tmp/a\" --x.exe"));
+
+        var registration = new WindowsPrinterStartupRegistration(PrinterEnvironment.Production);
+        var mine = Path.Combine(Path.GetTempPath(), "mine", "EvvaRia.PrintHelper.exe");
+        var other = Path.Combine(Path.GetTempPath(), "other", "EvvaRia.PrintHelper.exe");
+        registration.SetEnabled(mine, true);
+        Assert.False(registration.IsEnabled(other));
+        registration.SetEnabled(other, false);
+        Assert.True(registration.IsEnabled(mine));
+        registration.SetEnabled(mine, false);
+        Assert.False(registration.IsEnabled(mine));
+    }
+
+    [Fact]
+    public void The_mutex_name_is_per_user_and_environment_and_refuses_a_separator()
+    {
+        Assert.Equal(@"Global\EvvaRiaPrinterV1-S-1-22-1-1000", PrinterEnvironmentSettings.MutexName("S-1-22-1-1000", PrinterEnvironment.Test));
+        Assert.Equal(@"Global\EvvaRiaPrinterV1-production-S-1-22-1-1000", PrinterEnvironmentSettings.MutexName("S-1-22-1-1000", PrinterEnvironment.Production));
+        Assert.Throws<ArgumentException>(() => PrinterEnvironmentSettings.MutexName(@"S-1\Global\x", PrinterEnvironment.Test));
+    }
 }
