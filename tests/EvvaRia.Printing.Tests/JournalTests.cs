@@ -2,6 +2,10 @@ using System.IO;
 using System.Security.Cryptography;
 using EvvaRia.Printing.Windows;
 
+// Mono makes the user's ProtectedData key on first use with no lock between threads, so on a new
+// machine test classes that protect in parallel could end up with different keys.
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
+
 namespace EvvaRia.Printing.Tests;
 
 public class JournalTests
