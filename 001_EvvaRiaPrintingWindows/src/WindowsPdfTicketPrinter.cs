@@ -26,10 +26,10 @@ public sealed class WindowsPdfTicketPrinter : ILocalTicketPrinter
     public Task<IPreparedTickets> PrepareAsync(byte[] content, int expectedPages, CancellationToken cancellationToken) =>
         Task.Run<IPreparedTickets>(() =>
         {
-            if (Conversion.GetPageCount(content) != expectedPages)
-                throw new InvalidOperationException("Het ticketbestand heeft niet het aangekondigde aantal pagina's.");
             // PDF page sizes are in points, 72 to the inch.
             var sizes = Conversion.GetPageSizes(content);
+            if (sizes.Count != expectedPages)
+                throw new InvalidOperationException("Het ticketbestand heeft niet het aangekondigde aantal pagina's.");
             if (sizes.Any(static size => size.Height / 72 * 25.4 is < PrintContract.MinimumTicketHeightMillimeters or > PrintContract.MaximumTicketHeightMillimeters))
                 throw new InvalidOperationException("Een ticketpagina heeft geen geldige lengte voor de bonprinter.");
             if (sizes.Sum(static size => (long)Math.Ceiling(size.Width / 72 * Dpi) * (long)Math.Ceiling(size.Height / 72 * Dpi)) > PrintContract.MaximumRasterPixels)
@@ -38,10 +38,12 @@ public sealed class WindowsPdfTicketPrinter : ILocalTicketPrinter
             var tickets = new PreparedTickets();
             try
             {
-                for (var page = 0; page < expectedPages; page++)
+                // The pages are rendered one at a time as the loop asks for them, so the token is
+                // checked between pages.
+                foreach (var page in Conversion.ToImages(content, options: new(Dpi: Dpi)))
                 {
+                    using var rendered = page;
                     cancellationToken.ThrowIfCancellationRequested();
-                    using var rendered = Conversion.ToImage(content, page, options: new(Dpi: Dpi));
                     using var png = rendered.Encode(SKEncodedImageFormat.Png, 100);
                     using var decoded = new Bitmap(new MemoryStream(png.ToArray()));
                     // A copy, so the bitmap no longer reads from the stream it was decoded from.
