@@ -55,6 +55,7 @@ sealed class Job(Agent agent, int pageCount, byte[] pdf)
     public Agent Agent { get; } = agent;
     public int PageCount { get; } = pageCount;
     public byte[] Pdf { get; } = pdf;
+    public string Sha256Hex { get; } = Convert.ToHexStringLower(SHA256.HashData(pdf));
     public DateTimeOffset CreatedAt { get; } = DateTimeOffset.UtcNow;
     public DateTimeOffset ExpiresAt => CreatedAt.AddSeconds(60);
     public string Status { get; set; } = "Queued";
@@ -129,7 +130,7 @@ sealed class Portal
                     protocol = "evvaria-counter-print-v1", audience = "evvaria-windows-printer",
                     organizationId = agent.OrganizationId, deviceId = agent.DeviceId, agentId = agent.Id,
                     jobId = job.Id, orderId = job.OrderId, artifactVersion = 1, createdAt = job.CreatedAt, expiresAt = job.ExpiresAt,
-                    contentLength = job.Pdf.Length, sha256Hex = Convert.ToHexStringLower(SHA256.HashData(job.Pdf)),
+                    contentLength = job.Pdf.Length, sha256Hex = job.Sha256Hex,
                     pageCount = job.PageCount, origin = agent.Origin,
                 },
                 claimId = job.ClaimId,
@@ -157,7 +158,7 @@ sealed class Portal
                 case "consume" when job.Status == "Authorized":
                     job.Status = "Submitting";
                     return Results.Ok(new { jobId = job.Id, claimId = job.ClaimId, agentId = agent.Id,
-                        sha256Hex = Convert.ToHexStringLower(SHA256.HashData(job.Pdf)) });
+                        sha256Hex = job.Sha256Hex });
                 case "result" when AgentResults.Contains(body.Status):
                     job.Status = body.Status!;
                     break;
