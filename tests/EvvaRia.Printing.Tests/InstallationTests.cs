@@ -6,9 +6,35 @@ namespace EvvaRia.Printing.Tests;
 
 public class InstallationTests
 {
+    /// <summary>Puts the user's Run value and Start menu entry back as found, so an installed helper keeps them.</summary>
+    private sealed class KeptUserEntries : IDisposable
+    {
+        private const string RunKey = @"Software\Microsoft\Windows\CurrentVersion\Run";
+        private readonly string valueName, entry;
+        private readonly object? value;
+        private readonly byte[]? content;
+
+        public KeptUserEntries(PrinterEnvironment environment)
+        {
+            valueName = "EvvaRiaPrinter-" + PrinterEnvironmentSettings.Scope(environment);
+            entry = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData), "Microsoft", "Windows",
+                "Start Menu", "Programs", $"EvvaRia bonprinter ({PrinterEnvironmentSettings.Name(environment)}).url");
+            using (var run = Registry.CurrentUser.OpenSubKey(RunKey)) value = run?.GetValue(valueName);
+            content = File.Exists(entry) ? File.ReadAllBytes(entry) : null;
+        }
+
+        public void Dispose()
+        {
+            using (var run = Registry.CurrentUser.CreateSubKey(RunKey))
+                if (value is null) run.DeleteValue(valueName, false); else run.SetValue(valueName, value);
+            if (content is null) File.Delete(entry); else File.WriteAllBytes(entry, content);
+        }
+    }
+
     [Fact]
     public void Install_copies_the_helper_registers_it_at_logon_and_writes_the_start_menu_entry()
     {
+        using var kept = new KeptUserEntries(PrinterEnvironment.Test);
         var programs = Directory.CreateDirectory(Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString("N"))).FullName;
         var source = Path.Combine(programs, "download.exe");
         File.WriteAllBytes(source, [0x4d, 0x5a, 1, 2, 3]);
@@ -69,6 +95,7 @@ public class InstallationTests
     [Fact]
     public void The_run_entry_counts_and_clears_only_for_its_own_quoted_path()
     {
+        using var kept = new KeptUserEntries(PrinterEnvironment.Production);
         Assert.Throws<ArgumentException>(() => WindowsPrinterStartupRegistration.Command("EvvaRia.PrintHelper.exe"));
         Assert.Throws<ArgumentException>(() => WindowsPrinterStartupRegistration.Command("/tmp/a\" --x.exe"));
 
