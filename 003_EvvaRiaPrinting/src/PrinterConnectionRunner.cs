@@ -58,15 +58,8 @@ public static class PrinterConnectionRunner
             {
                 // Awaiting inside the try routes async failures to the catch below.
                 var outcome = await polling;
-                if (outcome is PrintPollOutcome.Busy or PrintPollOutcome.Submitted
-                    or PrintPollOutcome.Idle)
-                {
-                    Publish(new PrinterConnectionStatus(PrinterConnectionState.Connected, outcome));
-                }
-                else
-                {
-                    Publish(new PrinterConnectionStatus(PrinterConnectionState.Faulted));
-                }
+                // Every answered poll is connected; the outcome tells the window what to show.
+                Publish(new PrinterConnectionStatus(PrinterConnectionState.Connected, outcome));
 
                 // Submitted polls again at once to drain queued work; Idle waits 4 seconds;
                 // anything else waits 30.
@@ -80,10 +73,12 @@ public static class PrinterConnectionRunner
             }
             catch (Exception error) when (!token.IsCancellationRequested)
             {
-                // Retryable transport errors show Reconnecting; anything else asks the user for
-                // attention.
+                // A 401 or 403 means the pairing is no longer allowed; retryable transport errors
+                // show Reconnecting; anything else asks the user for attention.
                 Publish(new PrinterConnectionStatus(
-                    IsTemporaryTransportFailure(error)
+                    error is PrintTransportException { StatusCode: 401 or 403 }
+                        ? PrinterConnectionState.AuthorizationBlocked
+                        : IsTemporaryTransportFailure(error)
                         ? PrinterConnectionState.Reconnecting
                         : PrinterConnectionState.Faulted));
                 await delay(TimeSpan.FromSeconds(30), token);

@@ -46,7 +46,8 @@ public class WorkerTests
         using var stop = new CancellationTokenSource();
         var polls = new Queue<Func<PrintPollOutcome>>([
             () => PrintPollOutcome.Submitted, () => PrintPollOutcome.Idle, () => PrintPollOutcome.Unknown,
-            () => throw new PrintTransportException(503), () => throw new PrintTransportException(401)]);
+            () => throw new PrintTransportException(503), () => throw new PrintTransportException(401),
+            () => throw new PrintTransportException(400)]);
         var reports = new List<PrinterConnectionStatus>();
         var waits = new List<int>();
         var running = PrinterConnectionRunner.RunAsync(
@@ -61,13 +62,14 @@ public class WorkerTests
             });
         Assert.True(await PrinterConnectionRunner.WaitForStopAsync(running, stop.Token));
 
-        Assert.Equal([4, 30, 30, 30], waits);
+        Assert.Equal([4, 30, 30, 30, 30], waits);
         Assert.Equal([
             new(PrinterConnectionState.Reconnecting),
             new(PrinterConnectionState.Connected, PrintPollOutcome.Submitted),
             new(PrinterConnectionState.Connected, PrintPollOutcome.Idle),
-            new(PrinterConnectionState.Faulted),
+            new(PrinterConnectionState.Connected, PrintPollOutcome.Unknown),
             new(PrinterConnectionState.Reconnecting),
+            new(PrinterConnectionState.AuthorizationBlocked),
             new PrinterConnectionStatus(PrinterConnectionState.Faulted)], reports);
     }
 
