@@ -365,6 +365,9 @@ internal sealed class PrinterForm : Form
         // The gateway is disposed only after the worker has stopped, so no running poll still uses
         // it.
         gateway.Dispose();
+        // Enabled again first: Mono's WinForms ignores Close on a disabled form, where Windows
+        // closes it.
+        Enabled = true;
         Close();
     }
     protected override void Dispose(bool disposing)
