@@ -212,7 +212,11 @@ internal sealed class PrinterForm : Form
         try
         {
             using var timeout = new CancellationTokenSource(TimeSpan.FromSeconds(20));
+            var activating = profile;
             await gateway.ActivateAsync(profile.Credential, timeout.Token);
+            // Another workplace chosen while the call was pending cleared or replaced the profile;
+            // the activation then belongs to a binding that is gone.
+            if (!ReferenceEquals(profile, activating)) return;
             // The profile is marked confirmed and saved only after the server accepts activation,
             // so a failed activation never leaves a profile that retry or startup would reconnect.
             profile = profile with { PrinterName = selected, Confirmed = true };
