@@ -69,7 +69,7 @@ public sealed class PrinterInstallation
             Arguments = background ? "--background" : "",
             WorkingDirectory = DirectoryPath
         };
-        Process.Start(start);
+        Process.Start(start)?.Dispose();
     }
 
     private static void RejectReparsePoint(string path)
