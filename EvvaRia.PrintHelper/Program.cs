@@ -15,15 +15,14 @@ internal static class Program
         ApplicationConfiguration.Initialize();
         string executablePath = Environment.ProcessPath ?? throw new InvalidOperationException("Het installatiepad ontbreekt.");
         using var identity = WindowsIdentity.GetCurrent();
-        _ = identity.User?.Value ?? throw new InvalidOperationException("De Windows-gebruiker kon niet veilig worden bepaald.");
-        string currentUserSid = identity.User.Value;
+        string currentUserSid = identity.User?.Value ?? throw new InvalidOperationException("De Windows-gebruiker kon niet veilig worden bepaald.");
         PrinterInstallation productionInstallation = CreateInstallation(PrinterEnvironment.Production);
-        PrinterInstallation developmentInstallation = CreateInstallation(PrinterEnvironment.Test);
+        PrinterInstallation testInstallation = CreateInstallation(PrinterEnvironment.Test);
         // Production is checked first, so a path that matches both installations runs as
         // production.
         PrinterInstallation? matchingInstallation = productionInstallation.IsInstalledExecutable(executablePath)
             ? productionInstallation
-            : developmentInstallation.IsInstalledExecutable(executablePath) ? developmentInstallation : null;
+            : testInstallation.IsInstalledExecutable(executablePath) ? testInstallation : null;
         if (matchingInstallation is null)
         {
             using var installer = new InstallerForm(executablePath, currentUserSid);
