@@ -44,7 +44,7 @@ internal sealed class InstallerForm : Form
             install.Enabled = false;
             try
             {
-                var installation = environments.SelectedIndex switch
+                var environment = environments.SelectedIndex switch
                 {
                     0 => PrinterEnvironment.Production,
                     1 => PrinterEnvironment.Test,
@@ -53,19 +53,19 @@ internal sealed class InstallerForm : Form
 
                 // The named mutex is the same one a running helper for this user and environment
                 // holds, so failing to own it means that helper is still running.
-                using var mutex = new Mutex(true, PrinterEnvironmentSettings.MutexName(userSid, installation), out var owned);
+                using var mutex = new Mutex(true, PrinterEnvironmentSettings.MutexName(userSid, environment), out var owned);
                 // Refuse to overwrite files while that helper runs; the button is re-enabled so
                 // the user can retry after closing it.
                 if (!owned)
                 {
-                    message.Text = $"De helper voor {PrinterEnvironmentSettings.Name(installation)} draait nog. Kies bij de klok eerst Afsluiten en probeer opnieuw.";
+                    message.Text = $"De helper voor {PrinterEnvironmentSettings.Name(environment)} draait nog. Kies bij de klok eerst Afsluiten en probeer opnieuw.";
                     install.Enabled = true;
                     return;
                 }
-                var result = Program.CreateInstallation(installation);
-                result.Install(source);
-                WindowsPrinterShortcuts.CreateStartMenuEntry(result.ExecutablePath, installation);
-                Installed = result;
+                var installation = Program.CreateInstallation(environment);
+                installation.Install(source);
+                WindowsPrinterShortcuts.CreateStartMenuEntry(installation.ExecutablePath, environment);
+                Installed = installation;
                 Close();
                 // Keeps the mutex held until installation and the Start menu entry are complete,
                 // so a helper cannot start in between.
