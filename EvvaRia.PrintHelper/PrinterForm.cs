@@ -339,10 +339,10 @@ internal sealed class PrinterForm : Form
     private async void OnClosing(object? sender, FormClosingEventArgs args)
     {
         if (closing) return;
-        bool windowClose = args.CloseReason is CloseReason.WindowsShutDown or CloseReason.TaskManagerClosing;
+        bool forcedClose = args.CloseReason is CloseReason.WindowsShutDown or CloseReason.TaskManagerClosing;
         // A normal window close only hides the form unless an exit was requested; the helper keeps
         // printing from the tray.
-        if (lifetime.KeepRunningOnWindowClose(windowClose))
+        if (lifetime.KeepRunningOnWindowClose(forcedClose))
         {
             args.Cancel = true;
             Hide();
@@ -352,7 +352,7 @@ internal sealed class PrinterForm : Form
         retry.Stop();
         // During a Windows shutdown or a Task Manager close there is no waiting for the worker;
         // the poll is only cancelled and the form closes at once.
-        if (windowClose)
+        if (forcedClose)
         {
             // Faster, forced shutdown from Windows or Task Manager; the running job is not resumed.
             running?.Cancel();
