@@ -64,9 +64,9 @@ public sealed class PrintGateway : IPrintGateway, IDisposable
         // Without a Content-Length this comparison is false, but the 4 MiB (4,194,304 bytes)
         // buffer limit below still applies.
         if (response.Content.Headers.ContentType?.MediaType != "application/pdf"
-            || response.Content.Headers.ContentLength > 4 * 1024 * 1024)
+            || response.Content.Headers.ContentLength > PrintContract.MaximumPdfBytes)
             throw new PrintTransportException(502);
-        await response.Content.LoadIntoBufferAsync(4 * 1024 * 1024, ct);
+        await response.Content.LoadIntoBufferAsync(PrintContract.MaximumPdfBytes, ct);
         var bytes = await response.Content.ReadAsByteArrayAsync(ct);
         // The bytes are checked against the claimed artifact before any caller sees them.
         PrintContract.ValidateContent(job.Artifact, bytes);

@@ -10,7 +10,7 @@ public static class TicketPrintBatch
     {
         ArgumentOutOfRangeException.ThrowIfEqual(jobId, Guid.Empty);
         ArgumentOutOfRangeException.ThrowIfLessThan(pageCount, 1);
-        ArgumentOutOfRangeException.ThrowIfGreaterThan(pageCount, 25);
+        ArgumentOutOfRangeException.ThrowIfGreaterThan(pageCount, PrintContract.MaximumPages);
         ArgumentNullException.ThrowIfNull(submitTicket);
         for (var page = 0; page < pageCount; ++page)
             submitTicket(page, $"EvvaRia {jobId:N} {page + 1}/{pageCount}");
