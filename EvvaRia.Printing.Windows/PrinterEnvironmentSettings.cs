@@ -1,4 +1,3 @@
-using System.Security.Cryptography;
 using System.IO;
 
 namespace EvvaRia.Printing.Windows;

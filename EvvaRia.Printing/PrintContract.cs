@@ -1,7 +1,6 @@
 using System;
 using System.Linq;
 using System.Security.Cryptography;
-using EvvaRia.Printing;
 
 namespace EvvaRia.Printing;
 public static class PrintContract
