@@ -4,11 +4,7 @@ namespace System.Windows.Forms;
 
 internal enum HighDpiMode
 {
-    DpiUnaware,
-    SystemAware,
-    PerMonitor,
-    PerMonitorV2,
-    DpiUnawareGdiScaled
+    SystemAware
 }
 
 internal static class HighDpiModeApplication
