@@ -11,8 +11,6 @@ public class GatewayTests
             Task.FromResult(respond(request));
     }
 
-    private static readonly PrintCredential Credential = new(new string('a', 43));
-
     private static PrintGateway Gateway(Func<HttpRequestMessage, HttpResponseMessage> respond) => new(PrintContract.TestOrigin, new Handler(respond));
 
     private static HttpResponseMessage Paired(Uri origin, string secret) => new(HttpStatusCode.OK)
@@ -30,10 +28,10 @@ public class GatewayTests
     public async Task Pairing_is_refused_for_another_origin_or_a_bad_secret()
     {
         using var otherOrigin = Gateway(_ => Paired(PrintContract.ProductionOrigin, new string('b', 43)));
-        Assert.Equal(502, (await Assert.ThrowsAsync<PrintTransportException>(() => otherOrigin.PairAsync(Credential, CancellationToken.None))).StatusCode);
+        Assert.Equal(502, (await Assert.ThrowsAsync<PrintTransportException>(() => otherOrigin.PairAsync(PrintContractTests.Credential, CancellationToken.None))).StatusCode);
 
         using var badSecret = Gateway(_ => Paired(PrintContract.TestOrigin, "te kort"));
-        var refused = await Assert.ThrowsAnyAsync<Exception>(() => badSecret.PairAsync(Credential, CancellationToken.None));
+        var refused = await Assert.ThrowsAnyAsync<Exception>(() => badSecret.PairAsync(PrintContractTests.Credential, CancellationToken.None));
         Assert.True(PrinterConnectionRunner.IsExpectedFailure(refused));
     }
 
@@ -41,14 +39,14 @@ public class GatewayTests
     public async Task A_failing_status_a_missing_job_and_a_non_pdf_artifact_are_told_apart()
     {
         using var busy = Gateway(_ => new HttpResponseMessage((HttpStatusCode)429));
-        Assert.Equal(429, (await Assert.ThrowsAsync<PrintTransportException>(() => busy.ActivateAsync(Credential, CancellationToken.None))).StatusCode);
+        Assert.Equal(429, (await Assert.ThrowsAsync<PrintTransportException>(() => busy.ActivateAsync(PrintContractTests.Credential, CancellationToken.None))).StatusCode);
 
         using var idle = Gateway(_ => new HttpResponseMessage(HttpStatusCode.NoContent));
-        Assert.Null(await idle.ClaimAsync(Credential, "Bonprinter", CancellationToken.None));
+        Assert.Null(await idle.ClaimAsync(PrintContractTests.Credential, "Bonprinter", CancellationToken.None));
 
         var content = TestPdf.Create(1);
         var job = new PrintJobClaim(PrintContractTests.Artifact(content, 1, DateTimeOffset.UtcNow), Guid.NewGuid(), DateTimeOffset.UtcNow);
         using var html = Gateway(_ => new HttpResponseMessage(HttpStatusCode.OK) { Content = new ByteArrayContent(content) { Headers = { { "Content-Type", "text/html" } } } });
-        Assert.Equal(502, (await Assert.ThrowsAsync<PrintTransportException>(() => html.DownloadAsync(Credential, job, CancellationToken.None))).StatusCode);
+        Assert.Equal(502, (await Assert.ThrowsAsync<PrintTransportException>(() => html.DownloadAsync(PrintContractTests.Credential, job, CancellationToken.None))).StatusCode);
     }
 }

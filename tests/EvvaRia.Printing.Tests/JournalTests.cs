@@ -57,7 +57,7 @@ public class JournalTests
     {
         var directory = NewDirectory();
         var production = PrintContractTests.Binding with { Origin = PrintContract.ProductionOrigin };
-        var profile = new LocalPrintProfile(production, new PrintCredential(new string('a', 43)), "Organisatie", "Balie", "Bonprinter", true);
+        var profile = new LocalPrintProfile(production, PrintContractTests.Credential, "Organisatie", "Balie", "Bonprinter", true);
         Assert.Throws<ArgumentException>(() => new PrintWorkplaceCatalog(directory).Save(profile));
 
         new PrintWorkplaceCatalog(directory, PrintContract.ProductionOrigin).Save(profile);

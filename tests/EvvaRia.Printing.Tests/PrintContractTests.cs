@@ -5,6 +5,7 @@ namespace EvvaRia.Printing.Tests;
 public class PrintContractTests
 {
     internal static readonly PrintBinding Binding = new(Guid.NewGuid(), Guid.NewGuid(), Guid.NewGuid(), PrintContract.TestOrigin);
+    internal static readonly PrintCredential Credential = new(new string('a', 43));
 
     internal static PrintArtifact Artifact(byte[] content, int pages, DateTimeOffset createdAt) => new(
         PrintContract.Protocol, PrintContract.Audience, Binding.OrganizationId, Binding.DeviceId, Binding.AgentId,

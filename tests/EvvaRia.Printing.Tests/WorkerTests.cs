@@ -2,8 +2,6 @@ namespace EvvaRia.Printing.Tests;
 
 public class WorkerTests
 {
-    private static readonly PrintCredential Credential = new(new string('a', 43));
-
     private static (FakeGateway Gateway, FakePrinter Printer, PrintAgentWorker Worker) Worker(string serverStatus, bool printerAvailable = true, TaskCompletionSource<bool>? holdClaim = null)
     {
         var content = TestPdf.Create(1);
@@ -11,7 +9,7 @@ public class WorkerTests
         var gateway = new FakeGateway(new PrintJobClaim(PrintContractTests.Artifact(content, 1, now), Guid.NewGuid(), now), content, serverStatus, holdClaim);
         var printer = new FakePrinter(printerAvailable);
         var journal = new Windows.ProtectedPrintWorkplace(Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString("N")), PrintContractTests.Binding);
-        return (gateway, printer, new PrintAgentWorker(gateway, PrintContractTests.Binding, Credential, "Bonprinter", printer, journal));
+        return (gateway, printer, new PrintAgentWorker(gateway, PrintContractTests.Binding, PrintContractTests.Credential, "Bonprinter", printer, journal));
     }
 
     [Theory]
